@@ -261,8 +261,8 @@ namespace Keysight.InstrumentServices.SystemConfiguration
             path.Connectors.Add(connector);
             if (!connector.External && connector.Cables.Any())
             {
-                path.Cables.Add(connector.Cables.First());
                 var oldPath = path.Clone();
+                path.Cables.Add(connector.Cables.First());
                 BuildPathsRecursive(connector.Cables.First().OutConnector, path, paths);
                 foreach (var cable in connector.Cables.Skip(1))
                 {
