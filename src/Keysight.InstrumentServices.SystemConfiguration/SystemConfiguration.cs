@@ -45,7 +45,6 @@ namespace Keysight.InstrumentServices.SystemConfiguration
                                NotifyFilters.Attributes |
                                NotifyFilters.Size |
                                NotifyFilters.LastWrite |
-                               NotifyFilters.LastAccess |
                                NotifyFilters.CreationTime |
                                NotifyFilters.Security,
                 Path = Path.GetDirectoryName(configurationFile),

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -127,6 +128,31 @@ namespace Keysight.InstrumentServices.SystemConfiguration.Tests
             Assert.Equal(ConnectorId.PropsimOut2, Assert.Single(Find(ConnectorId.PropsimOut1).Incompatible).Id);
             Assert.Equal(ConnectorId.PropsimOut1, Assert.Single(Find(ConnectorId.PropsimOut2).Incompatible).Id);
             Assert.Empty(Find(ConnectorId.Head1Rf).Incompatible);
+        }
+
+        [Fact]
+        public void WatchTellsChangedFromUnchangedFile()
+        {
+            var file = Write(SampleText);
+            var configuration = new SystemConfiguration(file);
+            var events = new BlockingCollection<bool>();
+            configuration.ConfigurationChanged += (sender, changed) => events.Add(changed);
+            bool Next()
+            {
+                Assert.True(events.TryTake(out var changed, 10000));
+                return changed;
+            }
+
+            File.ReadAllText(file);
+            Assert.False(events.TryTake(out _, 1000));
+
+            File.WriteAllText(file, SampleText);
+            Assert.False(Next());
+
+            File.WriteAllText(file, SampleText.Replace("Connector1=\"RfIn1\" Connector2=\"MockIf\"", "Connector1=\"RfIn1\" Connector2=\"MockRf\""));
+            while (!Next())
+            {
+            }
         }
     }
 }

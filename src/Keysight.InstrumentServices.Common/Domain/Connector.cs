@@ -28,6 +28,18 @@ namespace Keysight.InstrumentServices.Common.Domain
         public bool SpectrumInversion { get; set; }
         public List<Cable> Cables { get; } = new List<Cable>();
         public List<Connector> Incompatible { get; } = new List<Connector>();
+
+        private object Values => (Id, Direction, Type, External, FrequencyRange, TxPowerRange, RxPowerRange, TriggerInfo, SpectrumInversion);
+
+        public override bool Equals(object obj)
+        {
+            return obj is Connector other && Values.Equals(other.Values);
+        }
+
+        public override int GetHashCode()
+        {
+            return Values.GetHashCode();
+        }
     }
 
     public record Cable
@@ -51,6 +63,19 @@ namespace Keysight.InstrumentServices.Common.Domain
         public override string ToString()
         {
             return string.Join(" -> ", Connectors.Select(c => c.Id));
+        }
+
+        public override bool Equals(object obj)
+        {
+            return obj is ConnectorPath other
+                   && Connectors.SequenceEqual(other.Connectors)
+                   && Cables.SequenceEqual(other.Cables)
+                   && PathDirection == other.PathDirection;
+        }
+
+        public override int GetHashCode()
+        {
+            return PathDirection.GetHashCode();
         }
     }
 

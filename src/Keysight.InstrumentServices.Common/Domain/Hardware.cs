@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 
 namespace Keysight.InstrumentServices.Common.Domain
@@ -11,6 +12,18 @@ namespace Keysight.InstrumentServices.Common.Domain
     public abstract class Hardware : IHardware
     {
         public List<Connector> Connectors { get; } = new List<Connector>();
+
+        protected virtual IEnumerable<object> Values => Connectors;
+
+        public override bool Equals(object obj)
+        {
+            return obj?.GetType() == GetType() && Values.SequenceEqual(((Hardware)obj).Values);
+        }
+
+        public override int GetHashCode()
+        {
+            return GetType().GetHashCode();
+        }
     }
 
     public class Uxm5G : Hardware { }
@@ -25,6 +38,8 @@ namespace Keysight.InstrumentServices.Common.Domain
         public IPAddress CiuAddress { get; set; }
         public CiuChannel CiuChannel { get; set; }
         public HeadMode Mode { get; set; }
+
+        protected override IEnumerable<object> Values => new object[] { SerialNumber, CiuAddress, CiuChannel, Mode }.Concat(Connectors);
     }
 
     public class Ciu(string serialNumber) : Hardware
@@ -33,6 +48,8 @@ namespace Keysight.InstrumentServices.Common.Domain
         public IPAddress Address { get; set; }
         public List<LoCard> LoCards { get; } = new List<LoCard>();
         public List<ChannelCard> ChannelCards { get; } = new List<ChannelCard>();
+
+        protected override IEnumerable<object> Values => new object[] { SerialNumber, Address }.Concat(LoCards).Concat(ChannelCards).Concat(Connectors);
     }
 
     public record CiuChannel(int Card, Channel Channel);
