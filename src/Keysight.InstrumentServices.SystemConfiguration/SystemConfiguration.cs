@@ -182,9 +182,9 @@ namespace Keysight.InstrumentServices.SystemConfiguration
                     ConfigurationChanged?.Invoke(this, false);
                 }
             }
-            catch (XmlSchemaValidationException xmlEcx)
+            catch (XmlSchemaValidationException xmlEx)
             {
-                Logger.Warning(xmlEcx.Message);
+                Logger.Warning(xmlEx.Message);
                 ConfigurationChanged?.Invoke(this, true);
             }
             catch (Exception ex)
@@ -214,7 +214,7 @@ namespace Keysight.InstrumentServices.SystemConfiguration
             xmlSchemaSet.Add(schema);
 
             XmlDocument doc = new XmlDocument();
-            doc.Load(configurationFile);
+            doc.Load(file);
             XDocument doc2 = XDocument.Load(new XmlNodeReader(doc));
             doc2.Validate(xmlSchemaSet, null);
             return ConfigurationMapper.LoadXml(file);

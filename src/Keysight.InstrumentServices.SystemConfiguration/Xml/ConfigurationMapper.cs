@@ -80,7 +80,7 @@ namespace Keysight.InstrumentServices.SystemConfiguration
         /// <typeparam name="T">The enum type.</typeparam>
         /// <param name="value">The value to parse.</param>
         /// <returns>The parsed enum.</returns>
-        /// <exception cref="ArgumentException">If <typeparamref name="T"/> is not an enumumerable type.</exception>
+        /// <exception cref="ArgumentException">If <typeparamref name="T"/> is not an enumerable type.</exception>
         public static T ParseEnum<T>(string value)
             where T : struct
         {
@@ -134,7 +134,7 @@ namespace Keysight.InstrumentServices.SystemConfiguration
         /// Gets the hardware.
         /// </summary>
         /// <param name="data">The configuration data.</param>
-        /// <param name="connectors">The dictionary with all posible the connectors.</param>
+        /// <param name="connectors">The dictionary with all the possible connectors.</param>
         /// <returns>A list with the hardware.</returns>
         public static List<IHardware> GetHardware(Data.Configuration data, Dictionary<ConnectorId, Connector> connectors)
         {
@@ -303,7 +303,7 @@ namespace Keysight.InstrumentServices.SystemConfiguration
         }
 
         /// <summary>
-        /// Gets all connector specz.
+        /// Gets all connector specs.
         /// </summary>
         /// <param name="configuration">The configuration.</param>
         /// <returns>A list of <seealso cref="ConnectorSpec"/>.</returns>
